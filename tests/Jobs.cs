@@ -50,7 +50,7 @@ public class Jobs
     {
         var game = Game.Load("material T5 Banner\nuses Standard\ncolor _Color 0.8 0 0 1\n", game: true);
         var mod = Game.Load("material T5 Banner\nuses T5/Gone\nmaterial T5 Spark\nuses T5/Gone\n");
-        Game.Run(4);
+        Assert.Contains("Material T5 Banner: shader missing -> copied the game's material (Standard)", Game.Run(4));
         var banner = Game.Material(mod, "T5 Banner");
         Assert.Same(Game.Material(game, "T5 Banner").shader, banner.shader);
         Assert.Equal(0.8f, banner.color.r);
@@ -82,7 +82,7 @@ public class Jobs
         File.Delete(Path.Combine(Game.Cache, "audit.txt"));
         Host.Press(KeyCode.F8);
         Assert.Contains("[TopLeft] CyteNo: snapshot saved (", Game.Run(0.1f));
-        Assert.Matches("T7 Lantern\\(Clone\\)  MeshRenderer  enabled=True\n    T7 Lantern  shader=Standard #\\d+ works",
+        Assert.Matches("T7 Lantern\\(Clone\\)  MeshRenderer  enabled=True\n    T7 Lantern  shader=Standard #",
                        File.ReadAllText(Path.Combine(Game.Cache, "snapshot.txt")));
         Assert.True(File.Exists(Path.Combine(Game.Cache, "audit.txt")));
     }

@@ -36,7 +36,9 @@ public class Rules
         Assert.Equal("t2 original", AssetBundle.LoadFromStream(new GZipStream(zipped, CompressionMode.Decompress)).name);
 
         Assert.Equal("t2 other", AssetBundle.LoadFromMemory(Encoding.UTF8.GetBytes("bundle t2 other\n")).name);
-        Assert.Contains("No converted copy for bundle", Game.Take());
+        var log = Game.Take();
+        Assert.Contains("No converted copy for bundle", log);
+        Assert.DoesNotContain("[Error", log);
     }
 
     [Fact]
