@@ -50,7 +50,7 @@ internal static class Bundles
 
     private static string gameData;
 
-    /// <summary>Set when anything new was attributed, so the recycler reruns.</summary>
+    /// <summary>Set when anything new was attributed, so the sweep reruns.</summary>
     internal static bool NewAssets;
 
     internal static void Patch(Harmony harmony)
@@ -329,7 +329,7 @@ internal static class Bundles
             return;
         }
 
-        // Any new material asks the recycler to run again, even if its shader is already known.
+        // Any new material asks the sweep to run again, even if its shader is already known.
         NewAssets = true;
         Attribute(m.shader, bundle);
     }

@@ -486,20 +486,20 @@ namespace CyteNo
         {
             try
             {
-                var huds = AppDomain.CurrentDomain.GetAssemblies()
+                var hudType = AppDomain.CurrentDomain.GetAssemblies()
                     .Where(a => a.GetName().Name == "assembly_valheim")
                     .Select(a => a.GetType("MessageHud")).FirstOrDefault(t => t != null);
-                if (huds == null) return;
+                if (hudType == null) return;
 
                 // The property is tried first and the field after it, so either form of the static
                 // instance is found.
-                object hud = huds.GetProperty("instance", BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic)
+                object hud = hudType.GetProperty("instance", BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic)
                           ?.GetValue(null, null)
-                          ?? huds.GetField("instance", BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic)
+                          ?? hudType.GetField("instance", BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic)
                           ?.GetValue(null);
                 if (hud == null) return;
 
-                var show = huds.GetMethods(BindingFlags.Public | BindingFlags.Instance)
+                var show = hudType.GetMethods(BindingFlags.Public | BindingFlags.Instance)
                     .FirstOrDefault(m => m.Name == "ShowMessage"
                         && m.GetParameters().Length >= 2
                         && m.GetParameters()[0].ParameterType.IsEnum
