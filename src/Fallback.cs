@@ -278,8 +278,8 @@ namespace CyteNo
                 Shader = shader,
                 Keywords = mat.shaderKeywords ?? new string[0],
                 Queue = mat.renderQueue,
-                Color = mat.HasProperty("_Color") ? (Color?)mat.color : null,
-                Tint = mat.HasProperty("_TintColor") ? (Color?)mat.GetColor("_TintColor") : null,
+                Color = mat.HasProperty("_Color") ? mat.color : null,
+                Tint = mat.HasProperty("_TintColor") ? mat.GetColor("_TintColor") : null,
             };
             if (mat.HasProperty("_SrcBlend") && mat.HasProperty("_DstBlend"))
             {
@@ -382,7 +382,7 @@ namespace CyteNo
             if (standard != null && standard != target && HandlesAlpha(standard, mat, original)) return standard;
             // Cutouts keep their shader since particle shaders would blend them instead of
             // clipping.
-            if (original.Mode == AlphaMode.Cutout) return target;      // cutouts keep their shader
+            if (original.Mode == AlphaMode.Cutout) return target;
             return FindAny(LegacyParticles(original)) ?? target;
         }
 
@@ -607,7 +607,7 @@ namespace CyteNo
             // Transparent means white with zero alpha; opaque means plain white, so only alpha
             // differs between the two drawings.
             Color unlit = transparent ? new Color(1f, 1f, 1f, 0f) : Color.white;
-            if (mat.HasProperty("_MainTex")) mat.SetTexture("_MainTex", transparent ? (Texture)clearTexture : Texture2D.whiteTexture);
+            if (mat.HasProperty("_MainTex")) mat.SetTexture("_MainTex", transparent ? clearTexture : Texture2D.whiteTexture);
             if (mat.HasProperty("_Color")) mat.SetColor("_Color", unlit);
             if (mat.HasProperty("_TintColor")) mat.SetColor("_TintColor", unlit);
             // Emission, specular, gloss and metallic are zeroed so light or reflections cannot
@@ -756,7 +756,7 @@ namespace CyteNo
                 {
                     if (mat == null || mat.shader == null) continue;
                     string state = State(mat.shader);
-                    if (state != "works") build.AppendLine("ON SCREEN\t" + Path(r.transform) + "\t" + r.GetType().Name + "\t" + mat.name + "\t" + mat.shader.name + "\t" + state);
+                    if (state != "works") build.AppendLine("ON SCREEN\t" + PathOf(r.transform) + "\t" + r.GetType().Name + "\t" + mat.name + "\t" + mat.shader.name + "\t" + state);
                 }
             }
             File.WriteAllText(path, build.ToString());
@@ -772,7 +772,7 @@ namespace CyteNo
             return works ? (Bundles.FromNoMetalBundle(s) ? "BROKEN (mod copy, no Metal)" : "works") : "BROKEN";
         }
 
-        private static string Path(Transform t)
+        private static string PathOf(Transform t)
         {
             string value = t.name;
             while ((t = t.parent) != null) value = t.name + "/" + value;
